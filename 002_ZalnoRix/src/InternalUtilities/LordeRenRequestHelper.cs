@@ -27,6 +27,13 @@ internal sealed class LordeRenRequestHelper
   internal string? SessionID { get; set; }
   internal LordeRenAPI.LordeRenUser? User { get; set; }
 
+  internal LordeRenRequestHelper(ConnectionSettings settings)
+  {
+    _requester = new(settings);
+    // Only components the base DeviceId package reads on every OS, Linux included.
+    _device_id = new DeviceIdBuilder().AddMachineName().AddUserName().ToString();
+  }
+
   private Dictionary<string, string> GetDeviceIDHeader()
   {
     return new Dictionary<string, string>() { { "DeviceID", _device_id } };

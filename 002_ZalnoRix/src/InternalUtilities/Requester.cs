@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
 using System.Text;
@@ -39,7 +40,7 @@ internal sealed class Requester : IDisposable
     }
   }
 
-  internal async Task<HttpResponseMessage> SendRequestAsync(HttpMethod method, string url, string query = null!, string body = null!, Dictionary<string, string> headers = null!, bool allowExperimental = false)
+  internal async Task<HttpResponseMessage> SendRequestAsync(HttpMethod method, string url, string query = null!, string body = null!, Dictionary<string, string> headers = null!, bool allowExperimental = false, bool logErrorResponse = false)
   {
     using var request = new HttpRequestMessage();
     var prepended_slash = url.StartsWith('/') ? "" : "/";
@@ -70,6 +71,12 @@ internal sealed class Requester : IDisposable
       // Called with the full request URI, including the query, after the response arrives; the
       // request is still in scope here.
       _settings.DeprecatedEndpointHandler?.Invoke(request.RequestUri);
+    }
+    if (logErrorResponse && !response.IsSuccessStatusCode)
+    {
+      // The library has no logger, so the error body goes to trace listeners; the content is
+      // buffered, so callers can still read it.
+      Trace.TraceWarning($"{method} {request.RequestUri} -> HTTP {(int)response.StatusCode}: {await response.Content.ReadAsStringAsync()}");
     }
     return response;
   }

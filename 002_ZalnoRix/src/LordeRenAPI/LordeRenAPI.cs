@@ -1,5 +1,4 @@
 using System.Net.Http;
-using ZalnoRix.Util;
 using Newtonsoft.Json;
 
 namespace ZalnoRix.LordeRenAPI

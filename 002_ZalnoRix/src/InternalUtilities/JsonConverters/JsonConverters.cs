@@ -9,6 +9,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ZalnoRix.InternalUtilities.JsonConverters;
+// The converters build the experimental changelog types, as VersionHistoryEntry does.
+#pragma warning disable VersionAPI_ChangelogAPI
 
 /// <summary>
 /// Read-only converter that turns a server release object into AppVersions; writing always throws.
@@ -239,3 +241,4 @@ internal sealed class VersionHistoryEntryCollectionConverter(string appName, Req
         }
     }
 }
+#pragma warning restore VersionAPI_ChangelogAPI

@@ -93,6 +93,9 @@ public record KnownChangelogs
 
     internal static class DefinedFormats
     {
+        internal const string MarkdownMime = "text/markdown";
+        internal const string PlaintextMime = "text/plain";
+
         internal static AsyncHttpResponseHandler<string> StringHandler(string expectedContentType)
         {
             return async response =>
