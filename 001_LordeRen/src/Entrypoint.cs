@@ -18,6 +18,11 @@ namespace LordeRen
         
         public const bool IsEmbeddedRuntime = true;
         public const bool IsDebugEnvironment = false;
+        /// <summary>
+        /// The flag a pre-1.3.0 updater starts the client with.
+        /// </summary>
+        public const string FIRSTRUN_UPDATE = "--first-run-since-update";
+        public static string RuntimeType => IsEmbeddedRuntime ? "Embedded Runtime" : "Runtime Dependent";
         public static Logger Logger { get; private set; } = null;
         
         public static LordeRenCLIOptions CLIOptions { get; private set; } = null;
@@ -115,7 +120,7 @@ namespace LordeRen
                 
                 ScreenResizeHook.InitializeBackgroundWorker();
 
-                await LoadingScreen.Start(Config.IsAutoScreenClearingAllowed() ? LoadingScreenStyle.Fancy : LoadingScreenStyle.MessageOnly);
+                await LoadingScreen.Start(Config.IsAutoScreenClearingAllowed() ? LoadingScreenStyle.STANDARD : LoadingScreenStyle.LEGACY);
             }
             catch (Exception e) {
                 await DisplayFatalErrorScreen(">> A fatal error occurred during startup! <<\n", e);
@@ -134,7 +139,7 @@ namespace LordeRen
                     if (reason != LordeRenShell.ExitReason.RELOAD_REQUESTED)
                         continue;
                     
-                    await LoadingScreen.Start(Config.IsAutoScreenClearingAllowed() ? LoadingScreenStyle.Fancy : LoadingScreenStyle.MessageOnly);
+                    await LoadingScreen.Start(Config.IsAutoScreenClearingAllowed() ? LoadingScreenStyle.STANDARD : LoadingScreenStyle.LEGACY);
                 }
                 catch (Exception e) {
                     await DisplayFatalErrorScreen(">> A fatal error has occurred! <<\n", e);

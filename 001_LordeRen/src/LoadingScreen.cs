@@ -77,7 +77,7 @@ public static class LoadingScreen
                 bool is_first_run = true;
                 bool screen_resized = false;
                 object screen_resized_lock = new();
-                using (new ScreenResizeHook(resized: () =>
+                using (new ScreenResizeHook(hook: () =>
                 {
                     lock(screen_resized_lock) {
                         screen_resized = true;

@@ -71,6 +71,8 @@ namespace LordeRen {
         /// Runs the majority of AC's logic - Authorization, switching shells, and handling commands.
         /// </summary>
         public static async Task<ExitReason> StartShell() {
+            // A reload that brought the shell here has been served.
+            ReloadRequested = false;
             // Client is replaced wholesale by a fresh authenticator result, so any earlier client
             // from a previous shell run is discarded; later lines dereference Client.User without
             // a null check, relying on CreateAsync returning a logged-in client.

@@ -21,6 +21,9 @@ public sealed class Updater(LoadingScreenStatus status, LoadingScreenStyle style
 {
     private const string _updater_base_url = "https://downloads.example";
 
+    // Local mode downloads from the selected local server, which is also the download host.
+    private static string _base_url => _config.UseLocalMode() ? _config.SelectedLocalUrl() : _updater_base_url;
+
     /// <summary>
     /// Each file is checked against a published "&lt;name&gt;.sha512" hash. Any one missing or
     /// mismatched file makes the whole 7-Zip set count as out of date.
@@ -658,7 +661,7 @@ public sealed class Updater(LoadingScreenStatus status, LoadingScreenStyle style
     private static async Task<BufferedResponse> WebGet(string remoteFilename)
     {
         using HttpRequestMessage request = new();
-        request.RequestUri = new Uri($"{_updater_base_url}/{remoteFilename}");
+        request.RequestUri = new Uri($"{_base_url}/{remoteFilename}");
         request.Method = HttpMethod.Get;
         return await BufferedRequest.SendAsync(request);
     }

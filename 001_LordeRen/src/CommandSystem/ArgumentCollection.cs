@@ -3,9 +3,11 @@ using System.Text;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace LordeRen.CommandSystem;
 
+[CollectionBuilder(typeof(ArgumentCollection), nameof(Create))]
 public sealed class ArgumentCollection : IReadOnlyList<CommandArgument>
 {
     private ImmutableList<CommandArgument> _inner;
@@ -76,6 +78,14 @@ public sealed class ArgumentCollection : IReadOnlyList<CommandArgument>
         _inner = ImmutableList.CreateRange(combined);
     }
     
+    public ArgumentCollection(params CommandArgument[] commandArgument)
+        : this((IEnumerable<CommandArgument>)commandArgument) { }
+
+    /// <summary>
+    /// Lets a collection expression, e.g. <c>Arguments = [ ... ]</c>, build the collection.
+    /// </summary>
+    public static ArgumentCollection Create(ReadOnlySpan<CommandArgument> arguments) => new(arguments.ToArray());
+
     public T? GetValue<T>(string name, string[] args)
     {
         // Works on a copy so the caller's array is not rewritten by the quoting below.

@@ -16,9 +16,10 @@ public abstract class NestedCommand : Command
     protected NestedCommand(string args, ShellType shell) : base(args, shell)
     {
         _argument = new PositionalEnumArgument(string.Empty, SubCommandGenericName, 1, true);
-        // Uses the base method directly because the override below always throws.
-        base.AddPositionalArgument(new ContinuousStringArgument($"Represents any amount of arguments passed to '{SubCommandGenericName}'.", SubCommandGenericArgumentsName, 2, false));
+        // Uses the base method directly because the override below always throws. Added in
+        // position order, since the help page lists them in the order added.
         base.AddPositionalArgument(_argument);
+        base.AddPositionalArgument(new ContinuousStringArgument($"Represents any amount of arguments passed to '{SubCommandGenericName}'.", SubCommandGenericArgumentsName, 2, false));
     }
 
     public static SortedDictionary<string, Type> GetSubCommandsOfDerivative(Type derivative)

@@ -31,7 +31,7 @@ public abstract partial class PositionalArgument<T> : ICommandComponent
 
     /// <summary>
     /// start_index null means no positional input. Position is 1-based; an unparsable token gives
-    /// INVALID with a default value.
+    /// PARSE_FAILURE with a default value.
     /// </summary>
     public virtual T? GetValueIn(string input, int? start_index, out RetrievalStatus status)
     {
@@ -55,8 +55,8 @@ public abstract partial class PositionalArgument<T> : ICommandComponent
         var parsed = Parse(match_collection[Position - 1].Value);
 
         status = parsed is null
-            ? RetrievalStatus.INVALID
-            : RetrievalStatus.VALID;
+            ? RetrievalStatus.PARSE_FAILURE
+            : RetrievalStatus.SUCCESS;
 
         return parsed;
     }

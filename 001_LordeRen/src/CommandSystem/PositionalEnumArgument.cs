@@ -12,7 +12,7 @@ public class PositionalEnumArgument(string description, string name, int positio
 
     /// <summary>
     /// Exact, case-sensitive match; any unknown name yields null, which the caller treats as
-    /// INVALID.
+    /// PARSE_FAILURE.
     /// </summary>
     protected override int? Parse(string input)
     {

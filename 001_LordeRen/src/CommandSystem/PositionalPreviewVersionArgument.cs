@@ -8,7 +8,7 @@ public sealed class PositionalPreviewVersionArgument(string description, string 
     public override string? HelpTypeOverride => "Version Number";
 
     /// <summary>
-    /// A failed parse returns null, which marks the positional argument INVALID.
+    /// A failed parse returns null, which marks the positional argument PARSE_FAILURE.
     /// </summary>
     protected override PreviewVersion? Parse(string input) =>
         PreviewVersion.TryParse(input, out var version) ? version : null;

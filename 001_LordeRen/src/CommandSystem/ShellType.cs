@@ -11,15 +11,15 @@ public enum ShellType
     /// </summary>
     UNIVERSAL = 1 << 1,
     
-    EXECUTABLE = 1 << 2,
-    REPL = 1 << 3,
+    USER_SHELL = 1 << 2,
+    ADMIN_SHELL = 1 << 3,
 }
 
 public static class ShellTypeExtensions
 {
     /// <summary>
-    /// Apart from UNIVERSAL, matching needs exact equality, so a combined value like EXECUTABLE |
-    /// REPL matches neither single shell.
+    /// Apart from UNIVERSAL, matching needs exact equality, so a combined value like USER_SHELL |
+    /// ADMIN_SHELL matches neither single shell.
     /// </summary>
     public static bool IsApplicableForShell(this ShellType command_target, ShellType shell_target)
     {

@@ -76,6 +76,9 @@ public abstract class UserSelectingCommandBase : Command
             return;
         }
 
+        // Hidden before the derived command runs, so a confirmation prompt there (pay, delete) is
+        // not drawn over; such commands start it again once answered.
+        await output.HideLoadingSpinner();
         await OnExecute(user, output);
     }
 }

@@ -265,7 +265,7 @@ internal static class ConfigHelper
                     foundBackup = true;
                     break;
                 }
-                catch (FileNotFoundException) { }
+                catch (IOException ex) when (ex is FileNotFoundException or DirectoryNotFoundException) { }
             }
 
             // Create a new config if no usable backup was found

@@ -102,6 +102,11 @@ internal sealed class StrictYamlEnumConverter : IYamlTypeConverter
         return upperBound;
     }
 
+    public bool Accepts(Type type)
+    {
+        return CheckInclusiveUpperBoundsCached(type) is not null;
+    }
+
     public object? ReadYaml(IParser parser, Type type, ObjectDeserializer rootDeserializer)
     {
         int? buildEnableLimit = CheckInclusiveUpperBoundsCached(type);

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using LordeRen.CommandSystem;
-using LorroRo.CommandInterpreter;
 
 namespace LordeRen.Utilities;
 

@@ -1,6 +1,4 @@
 using LordeRen.CommandSystem;
-using LorroRo.AttributePack.Attributes;
-using LorroRo.CircularProgression;
 using System.Diagnostics.CodeAnalysis;
 using System.Security;
 using System.Text;

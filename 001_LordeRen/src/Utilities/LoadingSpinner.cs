@@ -98,7 +98,7 @@ namespace LordeRen.Utilities
                                 }
                                 charBuffer[cursorPosLength + 1] = "/—\\|"[spinnerIndex];
 
-                                int bytesWritten = System.Text.Encoding.UTF8.GetBytes(charBuffer, byteBuffer);
+                                int bytesWritten = System.Text.Encoding.UTF8.GetBytes(charBuffer.Slice(0, cursorPosLength + 3), byteBuffer);
                                 ostream.Write(byteBuffer.Slice(0, bytesWritten));
                                 ostream.Flush();
                                 // Sleeps in 1 ms steps so a pause or stop request is noticed
@@ -177,6 +177,34 @@ namespace LordeRen.Utilities
                     Thread.Sleep(1);
                 }
             }
+        }
+
+        /// <summary>
+        /// Stores value and returns the state held before, in one atomic step.
+        /// </summary>
+        private static State AtomicStateSwap(ref State location, State value)
+        {
+            return Interlocked.Exchange(ref location, value);
+        }
+
+        /// <summary>
+        /// Like AtomicStateSwap, but leaves the state alone while it is keepState; returns the
+        /// state held before either way.
+        /// </summary>
+        private static State AtomicStateSwapIf(ref State location, State keepState, State value)
+        {
+            State current = location;
+            while (current != keepState)
+            {
+                // Retries when another thread changed the state between the read and the swap.
+                State seen = Interlocked.CompareExchange(ref location, value, current);
+                if (seen == current)
+                {
+                    break;
+                }
+                current = seen;
+            }
+            return current;
         }
     }
 }

@@ -4,8 +4,7 @@ using Newtonsoft.Json;
 namespace LordeRen.Utilities
 {
     /// <summary>
-    /// Writes a version as its ToString() text. CanRead is true, yet no ReadJson override is shown
-    /// here.
+    /// Writes a version as its ToString() text and reads it back with T.Parse.
     /// </summary>
     internal sealed class VersionJSONConverter<T> : JsonConverter
         where T : IParseableVersion<T>, IVersion
@@ -24,6 +23,14 @@ namespace LordeRen.Utilities
                 throw new ArgumentException("The given value was not of a supported type!", nameof(value));
             // ReSharper disable once ConditionalAccessQualifierIsNonNullableAccordingToAPIContract
             writer.WriteValue(value?.ToString());
+        }
+
+        public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer)
+        {
+            // JSON null reads back as null, the same as WriteJson writes it.
+            if (reader.TokenType == JsonToken.Null)
+                return null;
+            return T.Parse((string)reader.Value!);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace LordeRen.ShellCommands.AdminCommands
             {
                 bool include_flags = GetFlag("flags");
 
-                var info = await Command.AdminClient.ViewUserAsAdministrator(user);
+                var info = await Command.AdminClient.ViewUserAsAdministrator(user, include_flags);
 
                 string account_type_string = info.Admin ? "Administrator" : "Standard User";
                 string user_information =
@@ -92,9 +92,6 @@ namespace LordeRen.ShellCommands.AdminCommands
 
             protected override async Task OnExecute(CommandOutput output)
             {
-                // The spinner starts before the password prompts below.
-                await output.UseLoadingSpinner();
-
                 string username = GetPositionalArgumentValue<string>("username");
                 string password;
 
@@ -108,6 +105,9 @@ namespace LordeRen.ShellCommands.AdminCommands
             
                     await output.WriteLine("Passwords did not match!");
                 }
+
+                // The spinner starts only after the password prompts, so it does not draw over them.
+                await output.UseLoadingSpinner();
 
                 // This will only be null if the username already exists, so we check that. 
                 var user_uuid = await Command.AdminClient.CreateAccount(username, password);

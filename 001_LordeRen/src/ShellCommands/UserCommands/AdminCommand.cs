@@ -1,5 +1,5 @@
 using LordeRen.CommandSystem;
-using ZalnoRix;
+using LordeRenAPI = ZalnoRix.LordeRenAPI;
 
 namespace LordeRen.ShellCommands.UserCommands;
 

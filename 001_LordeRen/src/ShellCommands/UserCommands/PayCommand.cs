@@ -1,6 +1,6 @@
 using LordeRen.CommandSystem;
 using LordeRen.Utilities;
-using ZalnoRix;
+using LordeRenAPI = ZalnoRix.LordeRenAPI;
 using System.Threading.Tasks;
 
 namespace LordeRen.ShellCommands.UserCommands

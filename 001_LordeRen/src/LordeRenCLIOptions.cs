@@ -7,8 +7,13 @@ namespace LordeRen
     /// Settings are init-only, so a changed configuration means building a new record, for example
     /// through MutableLordeRenConfiguration.
     /// </summary>
-    public sealed record LordeRenConfiguration
+    public sealed record LordeRenCLIOptions
     {
+        /// <summary>
+        /// The values used when no flag is passed.
+        /// </summary>
+        public static LordeRenCLIOptions Defaults { get; } = new();
+
         /// <summary>
         /// Tries to use the url at LocalUrl in it's http request to the api instead of the default address.
         /// </summary>
@@ -84,7 +89,7 @@ namespace LordeRen
     }
 
     /// <summary>
-    /// Mutable twin of LordeRenConfiguration. LocalURL here maps onto LocalUrl there.
+    /// Mutable twin of LordeRenCLIOptions. LocalURL here maps onto LocalUrl there.
     /// </summary>
     public sealed class MutableLordeRenConfiguration
     {
@@ -98,14 +103,14 @@ namespace LordeRen
         public bool DisableScreenClearing;
 
         /// <summary>
-        /// Starts with the same values as a default LordeRenConfiguration. Fields can then be set
+        /// Starts with the same values as a default LordeRenCLIOptions. Fields can then be set
         /// one by one before ToImmutable is called.
         /// </summary>
         public MutableLordeRenConfiguration()
         {
             // Defaults are read from a fresh record, so changing an initializer in
-            // LordeRenConfiguration changes them here too.
-            LordeRenConfiguration defaults = new();
+            // LordeRenCLIOptions changes them here too.
+            LordeRenCLIOptions defaults = new();
 
             this.Local = defaults.Local;
             this.AllowLocalUpdates = defaults.AllowLocalUpdates;
@@ -121,9 +126,9 @@ namespace LordeRen
         /// Copies every field into a new record. A field added to one class but not the other will
         /// quietly keep its default.
         /// </summary>
-        public LordeRenConfiguration ToImmutable()
+        public LordeRenCLIOptions ToImmutable()
         {
-            return new LordeRenConfiguration
+            return new LordeRenCLIOptions
             {
                 Local = this.Local,
                 AllowLocalUpdates = this.AllowLocalUpdates,
