@@ -39,7 +39,8 @@ public sealed class CommandOutput : IAsyncDisposable
 
     public Task UseLoadingSpinner()
     {
-        if (_spinner_visible) return Task.CompletedTask;
+        // A spinner drawn into a pipe or a file is only noise between the lines.
+        if (_spinner_visible || Console.IsOutputRedirected) return Task.CompletedTask;
 
         // The spinner thread is started once per run; later uses only show it again.
         if (_spinner_started)

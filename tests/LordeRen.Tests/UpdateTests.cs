@@ -1,0 +1,174 @@
+using System.Diagnostics;
+using System.Formats.Tar;
+using System.IO.Compression;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Xunit;
+
+namespace LordeRen.Tests;
+
+/// <summary>
+/// Runs the client's update sequence end to end on Linux: a copy of the built client (the install)
+/// against a stand-in server whose downloads folder holds the served update script and archives,
+/// built here, whose program is a shell script standing for the new version.
+/// </summary>
+[Collection("server")]
+public class UpdateTests(ServerFixture fixture) : IAsyncLifetime
+{
+    private readonly string _install = Directory.CreateTempSubdirectory("lorderen-install-").FullName;
+    private readonly string _downloads = Directory.CreateTempSubdirectory("lorderen-downloads-").FullName;
+    private StandInServer _server = null!;
+
+    private string Program => Path.Combine(_install, "LordeRen");
+
+    public async Task InitializeAsync()
+    {
+        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
+            File.Copy(file, Path.Combine(_install, Path.GetFileName(file)));
+
+        string script = FindRepoFile("stubs/ZalnoRixServer/downloads/agc/scripts/agc-update.sh");
+        Directory.CreateDirectory(Path.Combine(_downloads, "agc", "scripts"));
+        File.Copy(script, Path.Combine(_downloads, "agc", "scripts", "agc-update.sh"));
+        WriteArchive("stable", "new version");
+        WriteArchive("preview", "preview version");
+
+        _server = await fixture.StartFresh("--downloads", _downloads);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _server.DisposeAsync();
+        Directory.Delete(_install, true);
+        Directory.Delete(_downloads, true);
+    }
+
+    /// <summary>
+    /// The checkout's copy, found from this source file's own path.
+    /// </summary>
+    private static string FindRepoFile(string relative_path, [CallerFilePath] string source = "")
+        => Path.Combine(Path.GetDirectoryName(source)!, "..", "..", relative_path);
+
+    /// <summary>
+    /// agc/&lt;branch&gt;/embedded-runtime/agc.tar.gz: the default config asks for the current build
+    /// type, which is embedded.
+    /// </summary>
+    private void WriteArchive(string branch, string message)
+    {
+        string content = Directory.CreateTempSubdirectory("lorderen-build-").FullName;
+        string program = Path.Combine(content, "LordeRen");
+        File.WriteAllText(program, $"#!/bin/sh\necho \"{message} $*\"\n");
+        File.SetUnixFileMode(program, (UnixFileMode)0b111_101_101);
+
+        string folder = Path.Combine(_downloads, "agc", branch, "embedded-runtime");
+        Directory.CreateDirectory(folder);
+        using (FileStream file = File.Create(Path.Combine(folder, "agc.tar.gz")))
+        using (GZipStream gzip = new(file, CompressionLevel.Fastest))
+            TarFile.CreateFromDirectory(content, gzip, false);
+        Directory.Delete(content, true);
+    }
+
+    private void SetStableVersion(string version)
+    {
+        lock (_server.State.Lock)
+            _server.State.Apps.First(a => a.Name == "LordeRenApp").Version = version;
+    }
+
+    /// <summary>
+    /// Starts the installed client in local mode with updates allowed. The input is written once
+    /// the loading screen has completed or failed, after before_input has run.
+    /// </summary>
+    private async Task<(int ExitCode, string Output)> Run(string input, Action? before_input = null)
+    {
+        var start = new ProcessStartInfo(Program,
+            ["--local", "--allow-local-updates", $"--local-url={_server.BaseUrl}", "--no-clear"])
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        using Process process = Process.Start(start)!;
+        StringBuilder output = new();
+        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(90));
+        try
+        {
+            while (!process.HasExited && !Current(output).Contains("[4/4] Loading Complete!")
+                && !Current(output).Contains("Press any key"))
+                await Task.Delay(50, timeout.Token);
+            before_input?.Invoke();
+            try
+            {
+                await process.StandardInput.WriteAsync(input);
+                process.StandardInput.Close();
+            }
+            catch (IOException) { } // Already handed over to the new version, which reads no input.
+            await process.WaitForExitAsync(timeout.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            process.Kill(true);
+            throw new TimeoutException(Current(output));
+        }
+        process.WaitForExit();
+        return (process.ExitCode, Current(output));
+    }
+
+    private static string Current(StringBuilder output)
+    {
+        lock (output) return output.ToString();
+    }
+
+    [Fact]
+    public async Task StartUp_InstallsTheNewerVersion_AndHandsOverToIt()
+    {
+        SetStableVersion("1.3.2");
+
+        (int exit_code, string output) = await Run("");
+
+        Assert.Equal(0, exit_code);
+        Assert.Contains("[2/4] Patching update script...", output);
+        Assert.Contains("[3/4] Verifying Update...", output);
+        Assert.Contains("[3/4] Installing Update...", output);
+        Assert.Contains($"new version --local --allow-local-updates --local-url={_server.BaseUrl} --no-clear", output);
+        Assert.StartsWith("#!/bin/sh", File.ReadAllText(Program));
+        Assert.True(File.GetUnixFileMode(Path.Combine(_install, "updater", "agc-update.sh")).HasFlag(UnixFileMode.UserExecute));
+    }
+
+    [Fact]
+    public async Task WrongHash_FailsFiveTimes_ThenTheFatalErrorScreen()
+    {
+        SetStableVersion("1.3.2");
+        // A .sha512 file of its own is served as it is instead of the computed hash.
+        File.WriteAllText(Path.Combine(_downloads, "agc", "stable", "embedded-runtime", "agc.tar.gz.sha512"), "0123");
+
+        (int exit_code, string output) = await Run("\n");
+
+        Assert.Equal(1, exit_code);
+        Assert.Equal(5, output.Split("[3/4] Verifying Update...").Length - 1);
+        Assert.DoesNotContain("Installing Update...", output);
+        Assert.Contains(">> A fatal error occurred during startup! <<", output);
+        Assert.Contains("LordeRen client update package failed to verify!", File.ReadAllText(Path.Combine(_install, "logs", "latest.log")));
+        Assert.DoesNotContain("#!/bin/sh", File.ReadAllText(Program));
+    }
+
+    [Theory]
+    // The server publishes 1.3.2 while the client runs; the check finds it and reloads.
+    [InlineData("version --update\n", "1.3.2", "new version")]
+    // Preview's latest (1.4.0-preview.1) differs from 1.3.1: option 2 is Preview, then 1 restarts now.
+    [InlineData("version -b\n2\n1\n", null, "preview version")]
+    public async Task VersionCommand_FindsTheNewVersion_AndReloadsIntoTheUpdate(string command, string? published, string expected)
+    {
+        (int exit_code, string output) = await Run(
+            "alice\nalice-pass\n" + command,
+            () => { if (published is not null) SetStableVersion(published); }
+        );
+
+        Assert.Equal(0, exit_code);
+        Assert.Contains("[3/4] LordeRen client is up-to-date!", output);
+        Assert.Contains(expected + " --local", output);
+    }
+}
