@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Xunit;
 
 namespace LordeRen.Tests;
@@ -10,62 +9,18 @@ namespace LordeRen.Tests;
 [Collection("server")]
 public class StartupTests(ServerFixture fixture) : IDisposable
 {
-    private readonly string _dir = CopyClient();
+    private readonly ClientProcess _client = new();
 
-    private string ConfigFile => Path.Combine(_dir, "config", "config.yml");
+    private string ConfigFile => Path.Combine(_client.Dir, "config", "config.yml");
 
-    public void Dispose() => Directory.Delete(_dir, true);
-
-    private static string CopyClient()
-    {
-        string dir = Directory.CreateTempSubdirectory("lorderen-client-").FullName;
-        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
-        {
-            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
-        }
-        return dir;
-    }
-
-    private void Write(string relative_path, string text)
-    {
-        string path = Path.Combine(_dir, relative_path);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-    }
-
-    private string Read(string relative_path) => File.ReadAllText(Path.Combine(_dir, relative_path));
-
-    /// <summary>
-    /// The client ends with exit code 0 when its piped input runs out.
-    /// </summary>
-    private async Task<(int ExitCode, string Output)> Run(string input, params string[] args)
-    {
-        var start = new ProcessStartInfo(Path.Combine(_dir, OperatingSystem.IsWindows() ? "LordeRen.exe" : "LordeRen"), args)
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        using Process process = Process.Start(start)!;
-        Task<string> output = process.StandardOutput.ReadToEndAsync();
-        Task<string> error = process.StandardError.ReadToEndAsync();
-        await process.StandardInput.WriteAsync(input);
-        process.StandardInput.Close();
-
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-        await process.WaitForExitAsync(timeout.Token);
-        return (process.ExitCode, await output + await error);
-    }
-
-    private Task<(int ExitCode, string Output)> RunLocal(string input, string url, params string[] args)
-        => Run(input, ["--local", "--disable-local-dependency-updates", "--no-clear", $"--local-url={url}", .. args]);
+    public void Dispose() => _client.Dispose();
 
     [Theory]
     [InlineData("--help", "--local-url=<String>")]
     [InlineData("--version", "LordeRen v1.3.1\nUsing .NET Runtime")]
     public async Task HelpAndVersion_PrintAndExit(string flag, string expected)
     {
-        (int exit_code, string output) = await Run("", flag);
+        (int exit_code, string output) = await _client.Run("", flag);
 
         Assert.Equal(0, exit_code);
         Assert.Contains(expected, output.ReplaceLineEndings("\n"));
@@ -87,24 +42,24 @@ public class StartupTests(ServerFixture fixture) : IDisposable
     public async Task StartUp_LoadsTheConfig(string? config, string? backup_v1, string branch, string? backup)
     {
         if (config is not null)
-            Write("config/config.yml", config);
+            _client.Write("config/config.yml", config);
         if (backup_v1 is not null)
-            Write("config/Backups/config.yml.v1", backup_v1);
+            _client.Write("config/Backups/config.yml.v1", backup_v1);
 
         // The input ends at the username prompt.
-        (int exit_code, string output) = await RunLocal("", fixture.BaseUrl);
+        (int exit_code, string output) = await _client.RunLocal("", fixture.BaseUrl);
 
         Assert.Equal(0, exit_code);
         Assert.Contains("[4/4] Loading Complete!", output);
         Assert.Contains("Username: ", output);
-        string written = Read("config/config.yml");
+        string written = _client.Read("config/config.yml");
         Assert.Contains("config-version: 2", written);
         Assert.Contains($"update-branch: {branch}", written);
         Assert.DoesNotContain("removed-setting", written);
         if (backup is not null)
-            Assert.True(File.Exists(Path.Combine(_dir, "config", "Backups", backup)));
-        Assert.Contains("\"CurrentVersion\": \"1.3.1\"", Read("config/app_state.json"));
-        Assert.Contains("Successfully loaded `config.yml`!", Read("logs/latest.log"));
+            Assert.True(File.Exists(Path.Combine(_client.Dir, "config", "Backups", backup)));
+        Assert.Contains("\"CurrentVersion\": \"1.3.1\"", _client.Read("config/app_state.json"));
+        Assert.Contains("Successfully loaded `config.yml`!", _client.Read("logs/latest.log"));
     }
 
     [Fact]
@@ -112,9 +67,9 @@ public class StartupTests(ServerFixture fixture) : IDisposable
     {
         await using StandInServer server = await fixture.StartFresh();
         // Last run as 1.2.0, before embedded runtime builds, so the migration choice is asked.
-        Write("config/app_state.json", """{ "LastLoginVersion": "1.2.0", "CurrentVersion": "1.2.0" }""");
+        _client.Write("config/app_state.json", """{ "LastLoginVersion": "1.2.0", "CurrentVersion": "1.2.0" }""");
 
-        (int exit_code, string output) = await RunLocal(
+        (int exit_code, string output) = await _client.RunLocal(
             "alice\nwrong-pass\nalice\nalice-pass\n9\n4\nfoo\nversion -u -b\nexit\n",
             server.BaseUrl,
             "--allow-local-updates"
@@ -128,19 +83,19 @@ public class StartupTests(ServerFixture fixture) : IDisposable
         Assert.Contains("Unknown Command 'foo', type 'help' for a list of commands.", output);
         Assert.Contains("The '--update' flag cannot be used with other flags/arguments!", output);
         // Option 4 keeps the current build and opts in to the migration.
-        Assert.Contains("aggressive-runtime-switching: never", Read("config/config.yml"));
-        string state = Read("config/app_state.json");
+        Assert.Contains("aggressive-runtime-switching: never", _client.Read("config/config.yml"));
+        string state = _client.Read("config/app_state.json");
         Assert.Contains("\"PreviousVersion\": \"1.2.0\"", state);
         Assert.Contains("\"EmbeddedRuntimeMigrationChoiceRequired\": false", state);
-        Assert.Contains("Detected client upgrade: [1.2.0->1.3.1]", Read("logs/latest.log"));
+        Assert.Contains("Detected client upgrade: [1.2.0->1.3.1]", _client.Read("logs/latest.log"));
 
         // This device has now logged in to alice by password, so her PIN is asked for.
-        (exit_code, output) = await RunLocal("alice\n1234\nexit\n", server.BaseUrl);
+        (exit_code, output) = await _client.RunLocal("alice\n1234\nexit\n", server.BaseUrl);
 
         Assert.Equal(0, exit_code);
         Assert.Contains("PIN (leave empty to use your password): ****", output);
         Assert.Contains("[alice]$ exit", output);
         Assert.DoesNotContain("Successfully updated", output);
-        Assert.True(File.Exists(Path.Combine(_dir, "logs", "previous.log")));
+        Assert.True(File.Exists(Path.Combine(_client.Dir, "logs", "previous.log")));
     }
 }

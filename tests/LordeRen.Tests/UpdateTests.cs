@@ -15,17 +15,12 @@ namespace LordeRen.Tests;
 [Collection("server")]
 public class UpdateTests(ServerFixture fixture) : IAsyncLifetime
 {
-    private readonly string _install = Directory.CreateTempSubdirectory("lorderen-install-").FullName;
+    private readonly ClientProcess _install = new();
     private readonly string _downloads = Directory.CreateTempSubdirectory("lorderen-downloads-").FullName;
     private StandInServer _server = null!;
 
-    private string Program => Path.Combine(_install, "LordeRen");
-
     public async Task InitializeAsync()
     {
-        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
-            File.Copy(file, Path.Combine(_install, Path.GetFileName(file)));
-
         string script = FindRepoFile("stubs/ZalnoRixServer/downloads/agc/scripts/agc-update.sh");
         Directory.CreateDirectory(Path.Combine(_downloads, "agc", "scripts"));
         File.Copy(script, Path.Combine(_downloads, "agc", "scripts", "agc-update.sh"));
@@ -38,7 +33,7 @@ public class UpdateTests(ServerFixture fixture) : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _server.DisposeAsync();
-        Directory.Delete(_install, true);
+        _install.Dispose();
         Directory.Delete(_downloads, true);
     }
 
@@ -79,7 +74,7 @@ public class UpdateTests(ServerFixture fixture) : IAsyncLifetime
     /// </summary>
     private async Task<(int ExitCode, string Output)> Run(string input, Action? before_input = null)
     {
-        var start = new ProcessStartInfo(Program,
+        var start = new ProcessStartInfo(_install.Program,
             ["--local", "--allow-local-updates", $"--local-url={_server.BaseUrl}", "--no-clear"])
         {
             RedirectStandardInput = true,
@@ -134,8 +129,8 @@ public class UpdateTests(ServerFixture fixture) : IAsyncLifetime
         Assert.Contains("[3/4] Verifying Update...", output);
         Assert.Contains("[3/4] Installing Update...", output);
         Assert.Contains($"new version --local --allow-local-updates --local-url={_server.BaseUrl} --no-clear", output);
-        Assert.StartsWith("#!/bin/sh", File.ReadAllText(Program));
-        Assert.True(File.GetUnixFileMode(Path.Combine(_install, "updater", "agc-update.sh")).HasFlag(UnixFileMode.UserExecute));
+        Assert.StartsWith("#!/bin/sh", File.ReadAllText(_install.Program));
+        Assert.True(File.GetUnixFileMode(Path.Combine(_install.Dir, "updater", "agc-update.sh")).HasFlag(UnixFileMode.UserExecute));
     }
 
     [Fact]
@@ -151,8 +146,8 @@ public class UpdateTests(ServerFixture fixture) : IAsyncLifetime
         Assert.Equal(5, output.Split("[3/4] Verifying Update...").Length - 1);
         Assert.DoesNotContain("Installing Update...", output);
         Assert.Contains(">> A fatal error occurred during startup! <<", output);
-        Assert.Contains("LordeRen client update package failed to verify!", File.ReadAllText(Path.Combine(_install, "logs", "latest.log")));
-        Assert.DoesNotContain("#!/bin/sh", File.ReadAllText(Program));
+        Assert.Contains("LordeRen client update package failed to verify!", _install.Read("logs/latest.log"));
+        Assert.DoesNotContain("#!/bin/sh", File.ReadAllText(_install.Program));
     }
 
     [Theory]
