@@ -245,7 +245,8 @@ public class ShellCommandTests(ServerFixture fixture) : IDisposable
             await Until(text => text.Contains("Password: "));
             Send("bob-pass\r");
             await Line(1, $"user bxbz{left}{left}{backspace}o{right}{right}{backspace}\r");
-            await Line(2, "user lic\e[1;5Da\e[1;5Ce\r");
+            // Ctrl+Left from the line end stops before a one-letter last word.
+            await Line(2, "user l\e[1;5Da\e[1;5Cice\r");
             // Up to the last line, up to the one before it, and down again.
             await Line(3, $"z{up}{up}{down}\r");
             await Line(4, "ver\t\r");

@@ -223,16 +223,15 @@ namespace LordeRen.Utilities
             var did_skip_letters = false;
             var direction_step = direction is WordNavDirection.BACKWARDS ? -1 : 1;
 
-            // i runs from 0 to Length inclusive. Position Length stands for the line end and is
-            // read as a space.
+            // i runs from 0 to Length inclusive. The line's edge in the direction of travel
+            // (Length forwards, 0 backwards) is read as a space.
             for (var i = builder.CursorPosition;
                  i >= 0 && i <= builder.Length;
                  i += direction_step)
             {
                 // Going backwards, the character that matters is the one just left of position i.
-                // The lower bound of 0 keeps index -1 from being read.
                 var is_current_character_symbol =
-                    !char.IsLetterOrDigit(i == builder.Length ? ' ' :
+                    !char.IsLetterOrDigit(i == (direction is WordNavDirection.BACKWARDS ? 0 : builder.Length) ? ' ' :
                         (direction is WordNavDirection.BACKWARDS ? builder[int.Max(i - 1, 0)] : builder[i]));
 
                 // Stop at the first non-alphanumeric character reached after passing at least one
