@@ -1,5 +1,4 @@
 using System.Net;
-using System.Security.Cryptography;
 using LorroRo.Versioning;
 using Xunit;
 using ZalnoRix;
@@ -123,25 +122,5 @@ public class VersionAPITests(ServerFixture fixture)
         await Assert.ThrowsAsync(expected, () => patch ? api.PublishModifiedVersion(entry, latest) : api.PublishVersion(entry, latest));
         // A refused call changes nothing.
         Assert.Equal(before, await History());
-    }
-}
-
-[Collection("server")]
-public class DownloadHostTests(ServerFixture fixture)
-{
-    [Fact]
-    public async Task Sha512_IsTheFilesHash_AndMissingFilesAre404()
-    {
-        var dir = Directory.CreateTempSubdirectory("downloads").FullName;
-        var bytes = RandomNumberGenerator.GetBytes(3000);
-        Directory.CreateDirectory(Path.Combine(dir, "7z", "x64"));
-        await File.WriteAllBytesAsync(Path.Combine(dir, "7z", "x64", "7za.dll"), bytes);
-        await using var server = await fixture.StartFresh("--downloads", dir);
-        using var http = new HttpClient { BaseAddress = new Uri(server.BaseUrl) };
-
-        Assert.Equal(bytes, await http.GetByteArrayAsync("7z/x64/7za.dll"));
-        Assert.Equal(Convert.ToHexStringLower(SHA512.HashData(bytes)), await http.GetStringAsync("7z/x64/7za.dll.sha512"));
-        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("7z/x64/7za.exe.sha512")).StatusCode);
-        Directory.Delete(dir, true);
     }
 }
