@@ -16,7 +16,12 @@ namespace LordeRen
             (uint)Environment.Version.Minor
         );
         
+        // LordeRen.csproj defines SELF_CONTAINED for self-contained builds.
+#if SELF_CONTAINED
         public const bool IsEmbeddedRuntime = true;
+#else
+        public const bool IsEmbeddedRuntime = false;
+#endif
         public const bool IsDebugEnvironment = false;
         /// <summary>
         /// The flag a pre-1.3.0 updater starts the client with.

@@ -195,12 +195,12 @@ public sealed class Updater(LoadingScreenStatus status, LoadingScreenStyle style
 
         OutputMessage("Checking for LordeRen client updates...");
 
-        // With aggressive switching enabled and a runtime-dependent build, the client is
-        // reinstalled even at the same version. This moves the install onto the build type that
-        // matches the current config.
+        // With aggressive switching enabled and a running build of another type than the requested
+        // one, the client is reinstalled even at the same version. This moves the install onto the
+        // build type that matches the current config.
         bool forceReinstall =
             _config.AggressiveRuntimeSwitching != AggressiveRuntimeSwitchingPreference.NEVER
-            && !EmbeddedRuntimeRequested();
+            && EmbeddedRuntimeRequested() != Entrypoint.IsEmbeddedRuntime;
         PreviewVersion currentVersion = Entrypoint.LordeRenVersion;
         PreviewVersion latestVersion = await GetLatestClientVersion();
 
@@ -559,7 +559,7 @@ public sealed class Updater(LoadingScreenStatus status, LoadingScreenStyle style
         {
             DotnetRuntimePreference.RUNTIME_DEPENDENT => false,
             DotnetRuntimePreference.EMBEDDED_RUNTIME => true,
-            DotnetRuntimePreference.CURRENT_BUILD => true,
+            DotnetRuntimePreference.CURRENT_BUILD => Entrypoint.IsEmbeddedRuntime,
             var _ => throw new InvalidOperationException("Invalid enum value!"),
         };
 

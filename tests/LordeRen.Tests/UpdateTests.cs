@@ -24,8 +24,8 @@ public class UpdateTests(ServerFixture fixture) : IAsyncLifetime
         string script = FindRepoFile("stubs/ZalnoRixServer/downloads/agc/scripts/agc-update.sh");
         Directory.CreateDirectory(Path.Combine(_downloads, "agc", "scripts"));
         File.Copy(script, Path.Combine(_downloads, "agc", "scripts", "agc-update.sh"));
-        WriteArchive("stable", "new version");
-        WriteArchive("preview", "preview version");
+        WriteScriptArchive("stable", "new version");
+        WriteScriptArchive("preview", "preview version");
 
         _server = await fixture.StartFresh("--downloads", _downloads);
     }
@@ -44,22 +44,31 @@ public class UpdateTests(ServerFixture fixture) : IAsyncLifetime
         => Path.Combine(Path.GetDirectoryName(source)!, "..", "..", relative_path);
 
     /// <summary>
-    /// agc/&lt;branch&gt;/embedded-runtime/agc.tar.gz: the default config asks for the current build
-    /// type, which is embedded.
+    /// An archive whose program is a shell script, in the folder of the runtime-dependent build type:
+    /// the test's build is runtime-dependent, and the default config asks for the current build type.
     /// </summary>
-    private void WriteArchive(string branch, string message)
+    private void WriteScriptArchive(string branch, string message)
     {
         string content = Directory.CreateTempSubdirectory("lorderen-build-").FullName;
         string program = Path.Combine(content, "LordeRen");
         File.WriteAllText(program, $"#!/bin/sh\necho \"{message} $*\"\n");
         File.SetUnixFileMode(program, (UnixFileMode)0b111_101_101);
+        WriteArchive(branch, "runtime-dependent", content);
+        Directory.Delete(content, true);
+    }
 
-        string folder = Path.Combine(_downloads, "agc", branch, "embedded-runtime");
+    /// <summary>
+    /// agc/&lt;branch&gt;/&lt;build_type&gt;/agc.tar.gz holding the content folder, with the .NET major
+    /// release that the build needs.
+    /// </summary>
+    private void WriteArchive(string branch, string build_type, string content)
+    {
+        string folder = Path.Combine(_downloads, "agc", branch, build_type);
         Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "DOTNET_MAJOR"), Environment.Version.Major.ToString());
         using (FileStream file = File.Create(Path.Combine(folder, "agc.tar.gz")))
         using (GZipStream gzip = new(file, CompressionLevel.Fastest))
             TarFile.CreateFromDirectory(content, gzip, false);
-        Directory.Delete(content, true);
     }
 
     private void SetStableVersion(string version)
@@ -138,7 +147,7 @@ public class UpdateTests(ServerFixture fixture) : IAsyncLifetime
     {
         SetStableVersion("1.3.2");
         // A .sha512 file of its own is served as it is instead of the computed hash.
-        File.WriteAllText(Path.Combine(_downloads, "agc", "stable", "embedded-runtime", "agc.tar.gz.sha512"), "0123");
+        File.WriteAllText(Path.Combine(_downloads, "agc", "stable", "runtime-dependent", "agc.tar.gz.sha512"), "0123");
 
         (int exit_code, string output) = await Run("\n");
 
@@ -165,5 +174,35 @@ public class UpdateTests(ServerFixture fixture) : IAsyncLifetime
         Assert.Equal(0, exit_code);
         Assert.Contains("[3/4] LordeRen client is up-to-date!", output);
         Assert.Contains(expected + " --local", output);
+    }
+
+    [Fact]
+    public async Task RuntimeDependentInstall_AskingForItsOwnBuildType_IsNotReinstalled()
+    {
+        _install.Write("config/config.yml",
+            "config-version: 2\ndotnet-runtime-type: runtime-dependent\naggressive-runtime-switching: always\n");
+
+        (int exit_code, string output) = await Run("");
+
+        Assert.Equal(0, exit_code);
+        Assert.Contains("[3/4] LordeRen client is up-to-date!", output);
+        Assert.DoesNotContain("new version", output);
+    }
+
+    [Fact]
+    public async Task RuntimeDependentInstall_AskingOnceForEmbedded_IsReinstalledExactlyOnce()
+    {
+        // The served build is this same runtime-dependent client, so the new program runs the
+        // update check again.
+        WriteArchive("stable", "embedded-runtime", _install.Dir);
+        _install.Write("config/config.yml",
+            "config-version: 2\ndotnet-runtime-type: embedded-runtime\naggressive-runtime-switching: once\n");
+
+        (int exit_code, string output) = await Run("");
+
+        Assert.Equal(0, exit_code);
+        Assert.Equal(1, output.Split("[3/4] Installing Update...").Length - 1);
+        Assert.Contains("[3/4] LordeRen client is up-to-date!", output);
+        Assert.Contains("aggressive-runtime-switching: never", _install.Read("config/config.yml"));
     }
 }

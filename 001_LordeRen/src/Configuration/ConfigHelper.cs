@@ -182,9 +182,10 @@ internal static class ConfigHelper
     {
         string backupPath = $"{_config_backup_directory}/{_config_file_name}.{suffix}";
         await _logger.LogAsync("INFO", "Attempting to restore from config backup: " + backupPath);
-        // The backup is opened first, so a missing one throws FileNotFoundException before
-        // FileMode.Create truncates the current config. The downgrade loop relies on that
-        // exception to try the next version.
+        // The backup is opened first, so a missing one throws FileNotFoundException (or
+        // DirectoryNotFoundException when there is no Backups folder) before FileMode.Create
+        // truncates the current config. The downgrade loop relies on those exceptions to try the
+        // next version.
         await using FileStream backupFile = File.Open(backupPath, FileMode.Open);
         await using FileStream configFile = File.Open(_config_file, FileMode.Create);
         await backupFile.CopyToAsync(configFile, _buffer_size);

@@ -286,11 +286,11 @@ public sealed class VersionCommand : Command
 			bool isCurrentAuto = false;
 
 			// The current preference is copied locally so that the automatic value can be shown as
-			// the embedded runtime without changing the config.
+			// the running build's type without changing the config.
 			Configuration.DotnetRuntimePreference currentPref = _config.DotnetRuntimeType;
 			if (currentPref == Configuration.DotnetRuntimePreference.CURRENT_BUILD)
 			{
-				currentPref = Configuration.DotnetRuntimePreference.EMBEDDED_RUNTIME;
+				currentPref = Entrypoint.IsEmbeddedRuntime ? Configuration.DotnetRuntimePreference.EMBEDDED_RUNTIME : Configuration.DotnetRuntimePreference.RUNTIME_DEPENDENT;
 				isCurrentAuto = true;
 			}
 
@@ -331,9 +331,9 @@ public sealed class VersionCommand : Command
 			}
 
 			// This compares against the displayed preference, not the stored one. So going from
-			// the automatic preference to Embedded saves the choice but never asks to restart. The
-			// prompt appears only when the runtime type really changes and the updater is allowed
-			// to run.
+			// the automatic preference to the running build's type saves the choice but never asks
+			// to restart. The prompt appears only when the runtime type really changes and the
+			// updater is allowed to run.
 			if (updatedPreference is not null && updatedPreference != currentPref && _updates_allowed)
 			{
 				int restartNow = Show($"""
