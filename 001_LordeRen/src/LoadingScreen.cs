@@ -22,6 +22,7 @@ public static class LoadingScreen
     private static bool _unpause_requested = false;
     private static bool _pause_requested = false;
     private static volatile bool _paused = false;
+    private static volatile bool _draw_loop_running = false;
 
     private static Logger _logger => Entrypoint.Logger;
     private static LordeRenConfig _config => Entrypoint.Config;
@@ -42,6 +43,8 @@ public static class LoadingScreen
         _pause_requested = false;
         _unpause_requested = false;
         _full_redraw_requested = false;
+        // Set before the loading starts, so a pause asked for before the first redraw still waits.
+        _draw_loop_running = style == LoadingScreenStyle.STANDARD;
         return Task.Run(async () =>
         {
             string header = UserFriendlyStrings.Header;
@@ -50,7 +53,7 @@ public static class LoadingScreen
 
             if (style == LoadingScreenStyle.STANDARD)
             {
-                // Paired with the decrement after loading completes, so error printing is
+                // Paired with the decrement once loading ends, failed or not, so error printing is
                 // suppressed only while the screen owns the console.
                 _ = Interlocked.Increment(ref Entrypoint.SuppressErrorPrinting);
                 ShellHelper.Clear(output_buffer: false);
@@ -144,10 +147,16 @@ public static class LoadingScreen
                         is_first_run = false;
                         Thread.Sleep(1);
                     }
+                    _draw_loop_running = false;
 
-                    await update_task;
-
-                    _ = Interlocked.Decrement(ref Entrypoint.SuppressErrorPrinting);
+                    try
+                    {
+                        await update_task;
+                    }
+                    finally
+                    {
+                        _ = Interlocked.Decrement(ref Entrypoint.SuppressErrorPrinting);
+                    }
                 }
             }
             else
@@ -227,14 +236,14 @@ public static class LoadingScreen
     {
         return Task.Run(() =>
         {
-            // LEGACY prints plain lines and has no draw loop to pause, so the call returns at
-            // once.
-            if (_paused || _current_style == LoadingScreenStyle.LEGACY) return;
+            // LEGACY prints plain lines and has no draw loop to pause, and a finished loading
+            // screen has none left, so the call returns at once.
+            if (_paused || !_draw_loop_running) return;
             lock (_pause_request_lock)
             {
                 _pause_requested = true;
             }
-            while (!_paused)
+            while (!_paused && _draw_loop_running)
             {
                 Thread.Sleep(1);
             }

@@ -78,6 +78,8 @@ public class StartupTests(ServerFixture fixture) : IDisposable
         Assert.Equal(0, exit_code);
         Assert.Contains("Incorrect username or password!", output);
         Assert.Contains("6) Remind me later", output);
+        // The title is bold: no empty parameter, read as a reset, follows the 1.
+        Assert.Contains("\e[1mEmbedded .NET Runtime Migration", output);
         Assert.Contains("Not an option, try again.", output);
         Assert.Contains("Successfully updated to v1.3.1!", output);
         Assert.Contains("Unknown Command 'foo', type 'help' for a list of commands.", output);

@@ -100,6 +100,12 @@ public class VersionAPITests(ServerFixture fixture)
 
         await api.PublishModifiedVersion(entry with { ReleaseTimestamp = 1760000000 });
         Assert.Equal(1760000000, (await api.GetHistoricVersion("ZalnoRix-Client", V("1.2.0")))!.ReleaseTimestamp);
+
+        // A second API on the same supplied client sends the admin token once, not twice.
+        var shared = new ConnectionSettings { IP = server.BaseUrl, AdminToken = server.AdminToken, BaseHttpClient = new HttpClient() };
+        _ = new VersionAPI(shared);
+        await new VersionAPI(shared).PublishVersion(entry with { Version = V("1.3.0") });
+        Assert.NotNull(await api.GetHistoricVersion("ZalnoRix-Client", V("1.3.0")));
     }
 
     [Theory]

@@ -276,11 +276,11 @@ namespace LordeRen.CommandSystem
                 throw new ArgumentException($"Position {((dynamic)positional_argument).Position} is already occupied.");
 
             // A required argument may not sit at or after the position of any optional one, so
-            // required arguments always come first. Since positions are checked only against
-            // arguments already added, the order in which arguments are added does not matter for
-            // this rule.
-            if (((dynamic)positional_argument).Required &&
-                _positional_arguments.Cast<dynamic>().Any(item => !item.Required && item.Position <= ((dynamic)positional_argument).Position))
+            // required arguments always come first. Both sides of the rule are checked against the
+            // arguments already added, so the order in which arguments are added does not matter.
+            if (((dynamic)positional_argument).Required ?
+                _positional_arguments.Cast<dynamic>().Any(item => !item.Required && item.Position <= ((dynamic)positional_argument).Position) :
+                _positional_arguments.Cast<dynamic>().Any(item => item.Required && item.Position >= ((dynamic)positional_argument).Position))
             {
                 throw new ArgumentException("A required argument was placed after one or more optional arguments.",
                     nameof(positional_argument));
@@ -321,12 +321,9 @@ namespace LordeRen.CommandSystem
         {
             for (int i = 0; i < _positional_arguments.Count; ++i)
             {
-                // This looks up by position i + 1, which assumes the list index matches the
-                // position. That holds only when arguments are added in position order starting at
-                // 1. For example, an argument named "amount" stored second is looked up at
-                // position 2.
+                // Looks up by the argument's own position, whatever the order it was added in.
                 if (_positional_arguments[i].Name == name)
-                    return GetPositionalArgumentValue<T>(i + 1);
+                    return GetPositionalArgumentValue<T>((int)((dynamic)_positional_arguments[i]).Position);
             }
 
             throw new IndexOutOfRangeException($"No positional argument with the name '{name}' was found.");

@@ -325,6 +325,7 @@ internal static class ConfigHelper
                 await _logger.LogAsync("ERROR", "`config.yml` corrupt, reverting to default config...");
                 await BackupConfig("corrupt");
                 await ExtractFreshConfig();
+                configYAML = await LoadYAMLConfig();
             }
         }
 

@@ -66,12 +66,12 @@ namespace LordeRen.Utilities
                 lock (_state_lock)
                 {
                     _cursor_position = value;
-                    // Position still fits on the prompt's own row, so no wrapping or scrolling is
-                    // needed.
+                    // Position still fits on the prompt's own row, so no wrapping is needed; that
+                    // row is scrolled back into view if it has gone above the window.
                     if (cursor_position < console_width)
                     {
                         _cursor_position_horizontal = cursor_position;
-                        _cursor_position_vertical = _initial_cursor_row;
+                        SmartVerticalCursorSet(_initial_cursor_row);
                         SyncCursor();
                         return;
                     }
@@ -88,12 +88,12 @@ namespace LordeRen.Utilities
             int last_row = Console.WindowHeight - 1;
             lock (_state_lock)
             {
-                // Negative row means text above the visible window; scroll and shift the anchor
-                // row by the same amount so later offsets stay consistent.
+                // Negative row means text above the visible window; scrolling it down into view
+                // moves the anchor row down by the same count, so later offsets stay consistent.
                 if (line < 0)
                 {
                     ShellHelper.ScrollLines(line);
-                    _initial_cursor_row += line;
+                    _initial_cursor_row -= line;
                 }
                 else if (line > last_row)
                 {

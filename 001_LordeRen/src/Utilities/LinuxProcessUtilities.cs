@@ -43,9 +43,8 @@ namespace LordeRen.Utilities
             int utf8Length = bytes.Length;
             // One extra byte for the terminating NUL that native code expects.
             byte* utf8Ptr = (byte*)Marshal.AllocHGlobal(checked(utf8Length + 1));
-            // Indexing element 0 throws for an empty string, so every argument and environment
-            // entry must encode to at least one byte.
-            fixed (byte* byteSrc = &bytes[0])
+            // An empty string pins no bytes and copies none, leaving only the terminating NUL.
+            fixed (byte* byteSrc = bytes)
             {
                 System.Runtime.CompilerServices.Unsafe.CopyBlock(utf8Ptr, byteSrc, (uint)utf8Length);
                 utf8Ptr[bytes.Length] = 0;

@@ -131,9 +131,9 @@ namespace LordeRen.Utilities
         {
             lock (pendingStateWriteLock)
             {
-                // Throws if already paused; while paused-from-running it blocks until the thread
-                // has erased the spinner.
-                if (AtomicStateSwap(ref pendingState, State.PAUSED) == State.PAUSED)
+                // Throws unless running, leaving the state as it was; from running it blocks until
+                // the thread has erased the spinner.
+                if (Interlocked.CompareExchange(ref pendingState, State.PAUSED, State.RUNNING) != State.RUNNING)
                 {
                     throw new InvalidOperationException("Spinner was not running, already paused, or requested to pause.");
                 }

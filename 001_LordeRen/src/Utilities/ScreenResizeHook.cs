@@ -70,9 +70,16 @@ namespace LordeRen.Utilities
 
                             foreach (var hook in orderedHooks)
                             {
-                                // Hooks run on the worker thread; an exception here ends the
-                                // worker.
-                                hook.hook();
+                                // Hooks run on the worker thread; a failing hook is logged, so
+                                // it ends neither the worker nor the process.
+                                try
+                                {
+                                    hook.hook();
+                                }
+                                catch (Exception e)
+                                {
+                                    _logger.Log("error", $"Screen resize hook {hook.id} failed: {e}");
+                                }
                             }
 
                             dimensions = newDimensions;

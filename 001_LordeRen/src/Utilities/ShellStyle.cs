@@ -24,8 +24,8 @@ namespace LordeRen.Utilities
         public static void Use(Func<ShellStyle, Selection> selector)
             => Console.Write(selector(_instance).FullSequence);
         /// <summary>
-        /// Merges several styles into one sequence, for example Bold and Underline give ESC[1;4;m.
-        /// The trailing ';' leaves an empty last parameter.
+        /// Merges several styles into one sequence, for example Bold and Underline give ESC[1;4m.
+        /// No ';' follows the last parameter, as an empty one would be read as a reset.
         /// </summary>
         public static void Use(Func<ShellStyle, ImmutableArray<Selection>> selector)
         {
@@ -33,8 +33,8 @@ namespace LordeRen.Utilities
             var style = new System.Text.StringBuilder(CSI);
             foreach (var selection in selections)
             {
+                if (style.Length > CSI.Length) style.Append(';');
                 style.Append(selection.SGRParameters);
-                style.Append(';');
             }
 
             style.Append('m');
@@ -49,8 +49,8 @@ namespace LordeRen.Utilities
             internal Selection(string sgrParameters)
             {
                 SGRParameters = sgrParameters;
-                // Bold, for example, becomes ESC[1;m.
-                FullSequence = CSI + SGRParameters + ";m";
+                // Bold, for example, becomes ESC[1m.
+                FullSequence = CSI + SGRParameters + "m";
             }
         }
     }

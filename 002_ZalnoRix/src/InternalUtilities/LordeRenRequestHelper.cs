@@ -76,8 +76,7 @@ internal sealed class LordeRenRequestHelper
   }
 
   /// <summary>
-  /// The username is appended to the query without escaping, so characters such as '&amp;' or '#'
-  /// change the URL.
+  /// The username is escaped, so characters such as '&amp;' or '#' stay part of it.
   /// </summary>
   internal async Task<HttpResponseMessage> SendCanLoginViaPINRequest(string username)
   {
@@ -85,7 +84,7 @@ internal sealed class LordeRenRequestHelper
     try
     {
       // The query starts with '?', so Requester adds no second one.
-      return await _requester.SendRequestAsync(HttpMethod.Get, "apis/LordeRen/Auth/PIN/CanLogin", query: "?username=" + username, headers: GetDeviceIDHeader());
+      return await _requester.SendRequestAsync(HttpMethod.Get, "apis/LordeRen/Auth/PIN/CanLogin", query: "?username=" + Uri.EscapeDataString(username), headers: GetDeviceIDHeader());
     }
     catch (Exception e)
     {
@@ -132,14 +131,14 @@ internal sealed class LordeRenRequestHelper
   }
 
   /// <summary>
-  /// The username goes into the path unescaped; a '/' in it adds a path segment.
+  /// The username is escaped, so a '/' in it adds no path segment.
   /// </summary>
   internal async Task<HttpResponseMessage> SendGetUserByUsername(string username)
   {
 #pragma warning disable CA1031
     try
     {
-      return await _requester.SendRequestAsync(HttpMethod.Get, "apis/LordeRen/Username/" + username, headers: GetSessionIDHeader());
+      return await _requester.SendRequestAsync(HttpMethod.Get, "apis/LordeRen/Username/" + Uri.EscapeDataString(username), headers: GetSessionIDHeader());
     }
     catch (Exception e)
     {
@@ -263,14 +262,14 @@ internal sealed class LordeRenRequestHelper
   }
 
   /// <summary>
-  /// The code is appended to the path unescaped.
+  /// The code is escaped, so a '/', '?' or '#' in it stays part of it.
   /// </summary>
   internal async Task<HttpResponseMessage> SendRedeemRequest(string code)
   {
 #pragma warning disable CA1031
     try
     {
-      return await _requester.SendRequestAsync(HttpMethod.Post, "apis/LordeRen/Redeem/" + code, headers: GetSessionIDHeader());
+      return await _requester.SendRequestAsync(HttpMethod.Post, "apis/LordeRen/Redeem/" + Uri.EscapeDataString(code), headers: GetSessionIDHeader());
     }
     catch (Exception e)
     {

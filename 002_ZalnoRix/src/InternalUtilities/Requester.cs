@@ -29,13 +29,13 @@ internal sealed class Requester : IDisposable
       }
     }
 
-    // Removed first so that reusing a shared client does not add a second version value.
+    // Removed first so that reusing a shared client does not add a second version or token value.
     _client.DefaultRequestHeaders.Remove("ZalnoRix-Version");
     _client.DefaultRequestHeaders.Add("ZalnoRix-Version", _settings.ClientVersion.ToString());
 
     if (_settings.AdminToken is not null)
     {
-      // Added without a Remove, so reusing the same client adds this header twice.
+      _client.DefaultRequestHeaders.Remove("ZalnoRix-Admin-Token");
       _client.DefaultRequestHeaders.Add("ZalnoRix-Admin-Token", _settings.AdminToken);
     }
   }

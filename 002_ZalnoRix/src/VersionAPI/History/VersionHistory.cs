@@ -123,7 +123,7 @@ public record KnownChangelogs
             var targetContent = response.Content.Headers.ContentType?.MediaType;
             if (targetContent == null) throw new ClientFailureException("Could not find or parse `Content-Type` header!");
             // The comparison ignores case, so "Text/Markdown" is accepted for "text/markdown".
-            if (!targetContent.Equals(expectedContentType, StringComparison.CurrentCultureIgnoreCase))
+            if (!targetContent.Equals(expectedContentType, StringComparison.OrdinalIgnoreCase))
             {
                 throw new ClientFailureException($"Server returned content of type '{targetContent}', when '{expectedContentType}' was expected!");
             }
