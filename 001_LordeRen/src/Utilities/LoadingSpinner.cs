@@ -149,8 +149,8 @@ namespace LordeRen.Utilities
         {
             lock (pendingStateWriteLock)
             {
-                // Resuming is only valid from PAUSED; any other prior state throws.
-                if (AtomicStateSwap(ref pendingState, State.RUNNING) != State.PAUSED)
+                // Resuming is only valid from PAUSED; any other prior state throws and is kept.
+                if (Interlocked.CompareExchange(ref pendingState, State.RUNNING, State.PAUSED) != State.PAUSED)
                 {
                     throw new InvalidOperationException("Spinner was not paused!");
                 }
