@@ -24,7 +24,7 @@ internal static class ErrorHandlingExtensions
     catch
     {
       // There was a parsing error, so we will ignore the response.
-      return null!;
+      return null;
     }
 #pragma warning restore CA1031
   }

@@ -330,9 +330,9 @@ public sealed class LordeRenAdministrator : LordeRenClient
         var json = await response.Content.ReadAsJObjectAsync();
         ThrowIfBodyNull(json);
 
-        var uuid = json["code"]?.ToObject<string>();
-        ThrowIfAnyFieldIsNull(uuid);
-        return uuid!;
+        var code = json["code"]?.ToObject<string>();
+        ThrowIfAnyFieldIsNull(code);
+        return code!;
     }
     /// <summary>
     /// Value is checked first, so a value of 0 with a past expiry reports the value. Any expiry
@@ -412,9 +412,8 @@ public sealed class LordeRenAdministrator : LordeRenClient
     /// </remarks>
     public async Task<LordeRenCode[]> GetCodes()
     {
-        var body = await _helper.SendViewCodesRequest();
-        await body.ValidateStatus(200);
-        var dcResponse = DeserializeCodes(await body.Content.ReadAsStringAsync());
-        return dcResponse;
+        var response = await _helper.SendViewCodesRequest();
+        await response.ValidateStatus(200);
+        return DeserializeCodes(await response.Content.ReadAsStringAsync());
     }
 }

@@ -293,9 +293,9 @@ public sealed class VersionAPI(ConnectionSettings settings)
         {
             // The switch is on the error Title. A 404 whose body has no parseable Title cannot be
             // told apart, so it is a client failure.
-            if (await response.Content.ReadAsErrorResponseBodyAsync() is not { Title: string details })
+            if (await response.Content.ReadAsErrorResponseBodyAsync() is not { Title: string title })
                 throw new ClientFailureException("The server returned a 404, but the client could not parse the response!");
-            switch (details)
+            switch (title)
             {
                 case "Changelog Format Unavailable":
                     // default! is null for the reference types the formats give (string, JObject).
@@ -306,7 +306,7 @@ public sealed class VersionAPI(ConnectionSettings settings)
                 case "Version Not Found":
                     throw new NotFoundException($"Could not find a version with the version number: '{version}'!");
                 default:
-                    throw new ClientFailureException($"The client does not know how to handle a 404 with the title: '{details}'!");
+                    throw new ClientFailureException($"The client does not know how to handle a 404 with the title: '{title}'!");
             }
         }
 

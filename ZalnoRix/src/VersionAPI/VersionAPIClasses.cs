@@ -19,13 +19,11 @@ namespace ZalnoRix.VersionAPI
 
         internal AppVersionCollection(string json)
         {
-            var tmp = DeserializeOrThrow(json);
-
             // Keys are stored lowercased so lookups ignore case. Two names differing only in case
             // make Add throw ArgumentException, which is not wrapped in ClientFailureException
             // because it happens outside the try block.
-            foreach (KeyValuePair<string, AppVersions> x in tmp)
-                Add(x.Key.ToLower(), x.Value);
+            foreach (KeyValuePair<string, AppVersions> entry in DeserializeOrThrow(json))
+                Add(entry.Key.ToLower(), entry.Value);
         }
 
         [ExcludeFromCodeCoverage]

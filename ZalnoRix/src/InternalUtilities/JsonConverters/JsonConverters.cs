@@ -177,9 +177,9 @@ internal sealed class VersionHistoryEntryCollectionConverter(string appName, Req
 
             // A format object missing either field is cleared here, so the null checks below also
             // skip incomplete entries.
-            ValidateChangelogObject(ref markdownObject, out var markdownUwUs);
-            ValidateChangelogObject(ref plaintextObject, out var plaintextUwUs);
-            ValidateChangelogObject(ref tagsObject, out var tagsUwUs);
+            ValidateChangelogObject(ref markdownObject, out var markdownProperties);
+            ValidateChangelogObject(ref plaintextObject, out var plaintextProperties);
+            ValidateChangelogObject(ref tagsObject, out var tagsProperties);
 
             if (markdownObject is not null)
             {
@@ -188,8 +188,8 @@ internal sealed class VersionHistoryEntryCollectionConverter(string appName, Req
                 markdown = new KnownChangelogs.Format<string>(
                     _requester,
                     KnownChangelogs.DefinedFormats.StringHandler(KnownChangelogs.DefinedFormats.MarkdownMime),
-                    markdownUwUs!.Value.mdUri,
-                    markdownUwUs!.Value.mdModified);
+                    markdownProperties!.Value.uri,
+                    markdownProperties!.Value.modified);
             }
 
             if (plaintextObject is not null)
@@ -197,8 +197,8 @@ internal sealed class VersionHistoryEntryCollectionConverter(string appName, Req
                 plaintext = new KnownChangelogs.Format<string>(
                     _requester,
                     KnownChangelogs.DefinedFormats.StringHandler(KnownChangelogs.DefinedFormats.PlaintextMime),
-                    plaintextUwUs!.Value.mdUri,
-                    plaintextUwUs!.Value.mdModified);
+                    plaintextProperties!.Value.uri,
+                    plaintextProperties!.Value.modified);
             }
 
             if (tagsObject is not null)
@@ -206,8 +206,8 @@ internal sealed class VersionHistoryEntryCollectionConverter(string appName, Req
                 tags = new KnownChangelogs.Format<JObject>(
                     _requester,
                     KnownChangelogs.DefinedFormats.JsonHandler(),
-                    tagsUwUs!.Value.mdUri,
-                    tagsUwUs!.Value.mdModified);
+                    tagsProperties!.Value.uri,
+                    tagsProperties!.Value.modified);
             }
 
             return new KnownChangelogs
@@ -222,7 +222,7 @@ internal sealed class VersionHistoryEntryCollectionConverter(string appName, Req
         /// Sets the tuple only when both fields exist; otherwise obj becomes null and the tuple
         /// stays null.
         /// </summary>
-        private static void ValidateChangelogObject(ref JObject? obj, out (string mdUri, long mdModified)? properties)
+        private static void ValidateChangelogObject(ref JObject? obj, out (string uri, long modified)? properties)
         {
             properties = null;
 
@@ -237,7 +237,7 @@ internal sealed class VersionHistoryEntryCollectionConverter(string appName, Req
                 return;
             }
 
-            properties = (obj.Value<string>("uri")!, obj.Value<long>("modified")!);
+            properties = (obj.Value<string>("uri")!, obj.Value<long>("modified"));
         }
     }
 }

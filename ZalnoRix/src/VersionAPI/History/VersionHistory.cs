@@ -25,9 +25,9 @@ public sealed class ChangelogFormat
     /// These FormatName values must match the JsonProperty names on KnownChangelogs, because both
     /// name the same server resources.
     /// </summary>
-    public Selectable<string> Markdown = new("changelog.md", KnownChangelogs.DefinedFormats.StringHandler("text/markdown"));
+    public Selectable<string> Markdown = new("changelog.md", KnownChangelogs.DefinedFormats.StringHandler(KnownChangelogs.DefinedFormats.MarkdownMime));
 
-    public Selectable<string> Plaintext = new("changelog.txt", KnownChangelogs.DefinedFormats.StringHandler("text/plain"));
+    public Selectable<string> Plaintext = new("changelog.txt", KnownChangelogs.DefinedFormats.StringHandler(KnownChangelogs.DefinedFormats.PlaintextMime));
 
     public Selectable<JObject> Tags = new("tags.json", KnownChangelogs.DefinedFormats.JsonHandler());
 
