@@ -106,13 +106,13 @@ public static class LoadingScreen
                             }
                             _paused = false;
                         }
-                        bool _screen_resized;
+                        bool resized;
                         lock(screen_resized_lock) {
-                            _screen_resized = screen_resized;
+                            resized = screen_resized;
                         }
                         // Because of short-circuiting, has_new_status is checked only when nothing
                         // else has asked for a redraw.
-                        if(!(is_first_run || _screen_resized || _full_redraw_requested || has_new_status())) {
+                        if(!(is_first_run || resized || _full_redraw_requested || has_new_status())) {
                             Thread.Sleep(1);
                             continue;
                         }
@@ -120,7 +120,7 @@ public static class LoadingScreen
                             // A resize or a requested full redraw clears the whole screen and
                             // rewrites the header, because centred positions depend on the window
                             // size.
-                            if(_screen_resized || _full_redraw_requested) {
+                            if(resized || _full_redraw_requested) {
                                 _full_redraw_requested = false;
                                 ShellHelper.Clear(output_buffer: false);
                                 Console.SetCursorPosition(0, Math.Max(0, _vertical_centre - 2));
@@ -309,22 +309,22 @@ public static class LoadingScreen
     private static string GetProgressBar((byte OuterProgress, byte InnerProgress) percentage)
     {
         // Windows reads OuterProgress and every other platform reads InnerProgress.
-        byte inner_progress = Entrypoint.Platform == OSPlatform.Windows ?
+        byte progress = Entrypoint.Platform == OSPlatform.Windows ?
             percentage.OuterProgress:
             percentage.InnerProgress;
         const int max_of_inner_progress_bar = 30;
         const int inner_progress_bar_negative_borders = 2;
         const int progress_bar_length = inner_progress_bar_negative_borders + max_of_inner_progress_bar;
-        Span<char> progress_bar_inactive = stackalloc char[progress_bar_length];
-        progress_bar_inactive.Fill(' ');
-        progress_bar_inactive[0] = '[';
-        int max_progress = (int)float.Ceiling(max_of_inner_progress_bar * (inner_progress / 100f));
-        progress_bar_inactive[1..(1 + max_progress)].Fill('=');
+        Span<char> progress_bar = stackalloc char[progress_bar_length];
+        progress_bar.Fill(' ');
+        progress_bar[0] = '[';
+        int max_progress = (int)float.Ceiling(max_of_inner_progress_bar * (progress / 100f));
+        progress_bar[1..(1 + max_progress)].Fill('=');
         // At 100%, max_progress is 30, so '>' lands on the last index and the next line replaces
         // it with ']'.
-        progress_bar_inactive[1 + max_progress] = '>';
-        progress_bar_inactive[^1] = ']';
-        return progress_bar_inactive.ToString();
+        progress_bar[1 + max_progress] = '>';
+        progress_bar[^1] = ']';
+        return progress_bar.ToString();
     }
 
     #endregion

@@ -5,7 +5,7 @@ namespace LordeRen
 {
     /// <summary>
     /// Settings are init-only, so a changed configuration means building a new record, for example
-    /// through MutableLordeRenConfiguration.
+    /// through MutableLordeRenCLIOptions.
     /// </summary>
     public sealed record LordeRenCLIOptions
     {
@@ -75,13 +75,11 @@ namespace LordeRen
         /// </summary>
         public ConnectionSettings GetConnectionSettings()
         {
-            ConnectionSettings target = new();
-
             // When Local is off, the IP from a default ConnectionSettings is used, so the
             // non-local address comes from that type's own initializer.
             return new ConnectionSettings
             {
-                IP = Local ? LocalUrl : target.IP
+                IP = Local ? LocalUrl : new ConnectionSettings().IP
             };
         }
 
@@ -91,7 +89,7 @@ namespace LordeRen
     /// <summary>
     /// Mutable twin of LordeRenCLIOptions. LocalURL here maps onto LocalUrl there.
     /// </summary>
-    public sealed class MutableLordeRenConfiguration
+    public sealed class MutableLordeRenCLIOptions
     {
         public bool Local;
         public bool AllowLocalUpdates;
@@ -106,7 +104,7 @@ namespace LordeRen
         /// Starts with the same values as a default LordeRenCLIOptions. Fields can then be set
         /// one by one before ToImmutable is called.
         /// </summary>
-        public MutableLordeRenConfiguration()
+        public MutableLordeRenCLIOptions()
         {
             // Defaults are read from a fresh record, so changing an initializer in
             // LordeRenCLIOptions changes them here too.

@@ -128,7 +128,7 @@ namespace LordeRen {
                     MessageQueue.Enqueue(_recently_updated_message);
                 }
                 
-                appState.LastLoginVersion = _client_version!;
+                appState.LastLoginVersion = _client_version;
                 
                 await AppState.Save(appState);
             }

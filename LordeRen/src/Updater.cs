@@ -73,7 +73,7 @@ public sealed class Updater(LoadingScreenStatus status, LoadingScreenStyle style
             }
 
             OutputMessage("Successfully located tar & gzip!");
-            status.Percentage = (status.Percentage.Item1, 5);
+            status.Percentage = (status.Percentage.OuterProgress, 5);
             return;
         }
 
@@ -81,12 +81,12 @@ public sealed class Updater(LoadingScreenStatus status, LoadingScreenStyle style
         if (await Verify7Zip())
         {
             OutputMessage("7-Zip is up-to-date!...");
-            status.Percentage = (40, status.Percentage.Item2);
+            status.Percentage = (40, status.Percentage.InnerProgress);
             return;
         }
 
         OutputMessage("Updating 7-Zip...");
-        status.Percentage = (15, status.Percentage.Item2);
+        status.Percentage = (15, status.Percentage.InnerProgress);
         await Install7ZipUpdates();
 
         // Verifying again after the install catches a download that finished but does not match
@@ -96,7 +96,7 @@ public sealed class Updater(LoadingScreenStatus status, LoadingScreenStyle style
             throw new Exception("7-Zip update failed to verify!");
         }
 
-        status.Percentage = (40, status.Percentage.Item2);
+        status.Percentage = (40, status.Percentage.InnerProgress);
         OutputMessage("Successfully updated 7-Zip!");
     }
 
@@ -190,7 +190,7 @@ public sealed class Updater(LoadingScreenStatus status, LoadingScreenStyle style
     )]
     public async Task UpdateLordeRenClient()
     {
-        // use `status.Percentage.Item2` for the main bar, and `status.Percentage.Item1` for sub-bar.
+        // use `status.Percentage.InnerProgress` for the main bar, and `status.Percentage.OuterProgress` for sub-bar.
         status.Percentage = (60, 35);
 
         OutputMessage("Checking for LordeRen client updates...");
@@ -355,14 +355,14 @@ public sealed class Updater(LoadingScreenStatus status, LoadingScreenStyle style
             destination,
             progress =>
             {
-                (byte, byte) percentage = (
+                (byte OuterProgress, byte InnerProgress) percentage = (
                     (byte)(70 + 25 * progress),
                     (byte)(50 + 45 * progress)
                 );
 
                 // The status is only updated once either bar has moved by 3 or more, which limits
                 // how often the loading screen redraws.
-                if (Math.Max(percentage.Item2 - status.Percentage.Item2, percentage.Item1 - status.Percentage.Item1) >= 3)
+                if (Math.Max(percentage.InnerProgress - status.Percentage.InnerProgress, percentage.OuterProgress - status.Percentage.OuterProgress) >= 3)
                 {
                     status.Percentage = percentage;
                 }
@@ -511,10 +511,10 @@ public sealed class Updater(LoadingScreenStatus status, LoadingScreenStyle style
         {
             float percentage = percentagePool.Sum() / fileCount;
 
-            (byte, byte) newPercentage = status.Percentage;
-            newPercentage.Item1 = (byte)(15f + 25f * percentage);
+            (byte OuterProgress, byte InnerProgress) newPercentage = status.Percentage;
+            newPercentage.OuterProgress = (byte)(15f + 25f * percentage);
 
-            if (newPercentage.Item1 - status.Percentage.Item1 >= 3)
+            if (newPercentage.OuterProgress - status.Percentage.OuterProgress >= 3)
             {
                 status.Percentage = newPercentage;
             }
@@ -587,7 +587,7 @@ public sealed class Updater(LoadingScreenStatus status, LoadingScreenStyle style
             {
                 await _logger.LogAsync(
                     "ERROR",
-                    $"Failed to retrieve the required .NET version! (Attempt {attempts + 1} of {(byte)5}) {e}"
+                    $"Failed to retrieve the required .NET version! (Attempt {attempts + 1} of 5) {e}"
                 );
             }
 

@@ -164,22 +164,22 @@ public sealed class ArgumentCollection : IReadOnlyList<CommandArgument>
             return default;
         }
 
-        var v = valued.Single();
+        var argument = valued.Single();
 
-        dynamic? _v = v.GetValueFrom(args);
+        dynamic? parsed = argument.GetValueFrom(args);
 
-        if (_v == null)
+        if (parsed == null)
         {
             return default;
         }
 
         // A value parsed to a different type than T throws instead of returning default.
-        if (_v.Value is not T)
+        if (parsed.Value is not T)
         {
-            throw new InvalidCastException(string.Format("Expected type {0}, but got {1}", typeof(T).Name, (_v.Value as dynamic)!.GetType().Name));
+            throw new InvalidCastException(string.Format("Expected type {0}, but got {1}", typeof(T).Name, parsed.Value.GetType().Name));
         }
 
-        return (T)_v.Value;
+        return (T)parsed.Value;
     }
 
     public static ArgumentCollection Empty => new(ArraySegment<CommandArgument>.Empty);

@@ -38,7 +38,7 @@ internal static class ConfigHelper
     /// <remarks>
     /// Make sure to use this as soon as possible, and then immediately `.Dispose()` or `using` the returned stream!
     /// </remarks>
-    private static Stream _default_config_stream => System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(_embedded_config_name) ?? throw new Exception("Failed to load embedded resource: LordeRen.Resources.default_configs.config.yml");
+    private static Stream _default_config_stream => System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(_embedded_config_name) ?? throw new Exception("Failed to load embedded resource: " + _embedded_config_name);
 
     /// <summary>
     /// Extracts a fresh config from the embedded resources into `./config/config.yml`
@@ -139,9 +139,9 @@ internal static class ConfigHelper
             int valueStartIndex = (int)key.Start.Index;
             // GetLength returns the end of the last nested child, so a nested mapping's span
             // covers all of its children.
-            int valueEndIndex = value.GetLength().Item2;
+            int valueEndIndex = value.GetLength().End;
             int originalValueStartIndex = (int)defaultKeyNode.Start.Index;
-            int originalValueEndIndex = defaultValueNode.GetLength().Item2;
+            int originalValueEndIndex = defaultValueNode.GetLength().End;
             int originalValueStartIndexWithOffset = originalValueStartIndex + indexOffsetFromDefault;
             // The span starts at the key, not the value, so the whole entry is replaced while
             // comments above it in the default file stay in place.

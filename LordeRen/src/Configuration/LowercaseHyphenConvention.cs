@@ -109,8 +109,8 @@ internal sealed class StrictYamlEnumConverter : IYamlTypeConverter
 
     public object? ReadYaml(IParser parser, Type type, ObjectDeserializer rootDeserializer)
     {
-        int? buildEnableLimit = CheckInclusiveUpperBoundsCached(type);
-        if (buildEnableLimit is null)
+        int? inclusiveUpperBound = CheckInclusiveUpperBoundsCached(type);
+        if (inclusiveUpperBound is null)
         {
             throw new ArgumentException("Unsupported type: " + type.FullName, nameof(type));
         }
@@ -122,9 +122,9 @@ internal sealed class StrictYamlEnumConverter : IYamlTypeConverter
         bool ordinalParseSuccess = Int32.TryParse(tokenValue, out int ordinal);
         if (ordinalParseSuccess)
         {
-            if (ordinal < 0 || ordinal > buildEnableLimit)
+            if (ordinal < 0 || ordinal > inclusiveUpperBound)
             {
-                throw new InvalidOperationException($"Ordinal '{ordinal}' is out of range for enum type: {type.FullName} (Highest Value: {buildEnableLimit})");
+                throw new InvalidOperationException($"Ordinal '{ordinal}' is out of range for enum type: {type.FullName} (Highest Value: {inclusiveUpperBound})");
             }
 
             return type.GetEnumValues().GetValue(ordinal);
@@ -155,17 +155,17 @@ internal sealed class StrictYamlEnumConverter : IYamlTypeConverter
             throw new ArgumentException("`value` cannot be `null`!", nameof(value));
         }
 
-        int? buildEnableLimit = CheckInclusiveUpperBoundsCached(type);
-        if (buildEnableLimit is null)
+        int? inclusiveUpperBound = CheckInclusiveUpperBoundsCached(type);
+        if (inclusiveUpperBound is null)
         {
             throw new ArgumentException("Unsupported type: " + type.FullName, nameof(type));
         }
 
         // Unboxing to int requires an int-backed enum.
         int ordinal = (int)value;
-        if (ordinal < 0 || ordinal > buildEnableLimit)
+        if (ordinal < 0 || ordinal > inclusiveUpperBound)
         {
-            throw new InvalidOperationException($"Ordinal '{ordinal}' is out of range for enum type: {type.FullName} (Highest Value: {buildEnableLimit})");
+            throw new InvalidOperationException($"Ordinal '{ordinal}' is out of range for enum type: {type.FullName} (Highest Value: {inclusiveUpperBound})");
         }
 
         var name = Enum.GetNames(type)[ordinal];

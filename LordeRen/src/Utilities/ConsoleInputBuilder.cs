@@ -196,7 +196,7 @@ namespace LordeRen.Utilities
                         }
 
                         int temp_cursor_position = CursorPosition;
-                        (int cursor_smol, int cursor_beeg) = Console.GetCursorPosition();
+                        (int cursor_left, int cursor_top) = Console.GetCursorPosition();
 
                         // Handle the no-clear resize
                         if (ForceNoScreenClearing || !Entrypoint.Config.IsAutoScreenClearingAllowed())
@@ -206,7 +206,7 @@ namespace LordeRen.Utilities
                             // Rows below the cursor that the input still occupies. Example: 130
                             // characters after the cursor at width 80 gives 1 + 1 = 2.
                             int num_lines_under_cursor = 1 + (int)Math.Floor((double)characters_after_cursor / new_console_width);
-                            SmartVerticalCursorSet(cursor_beeg + num_lines_under_cursor);
+                            SmartVerticalCursorSet(cursor_top + num_lines_under_cursor);
                             Console.CursorLeft = 0;
                             Console.Write("\n\n--- Console Window Resized ---\n\n");
                         }
@@ -219,11 +219,11 @@ namespace LordeRen.Utilities
                             Console.SetCursorPosition(0, 0);
                         }
                         Console.Write(Prompt);
-                        (cursor_smol, cursor_beeg) = Console.GetCursorPosition();
-                        _cursor_position_vertical = cursor_beeg;
-                        _initial_cursor_row = cursor_beeg;
-                        _cursor_position_horizontal = cursor_smol;
-                        _initial_cursor_column = cursor_smol;
+                        (cursor_left, cursor_top) = Console.GetCursorPosition();
+                        _cursor_position_vertical = cursor_top;
+                        _initial_cursor_row = cursor_top;
+                        _cursor_position_horizontal = cursor_left;
+                        _initial_cursor_column = cursor_left;
                         SyncWholeText();
                         // Restores the caret's logical index; SyncWholeText keeps the old index,
                         // but this resets it explicitly after the redraw.

@@ -30,11 +30,11 @@ namespace LordeRen.Utilities
                 env[i] = $"{kvp.Key}={kvp.Value}";
                 i++;
             }
-            byte** utf8Argc = StringArrayToUtf8Array(argv);
+            byte** utf8Argv = StringArrayToUtf8Array(argv);
             byte** utf8Env = StringArrayToUtf8Array(env);
             // The unmanaged argv and environment arrays are handed to the native helper and not
             // freed here.
-            return NativeUpdateHandoff(utf8Argc, utf8Env, pid);
+            return NativeUpdateHandoff(utf8Argv, utf8Env, pid);
         }
 
         private static unsafe byte* StringToUtf8(string s)

@@ -2,7 +2,7 @@ using LordeRen.CommandSystem;
 using LordeRen.Utilities;
 using System.Linq;
 using System.Threading.Tasks;
-using BLordeRenAPI = ZalnoRix.LordeRenAPI;
+using LordeRenAPI = ZalnoRix.LordeRenAPI;
 
 namespace LordeRen.ShellCommands.AdminCommands
 {
@@ -48,7 +48,7 @@ namespace LordeRen.ShellCommands.AdminCommands
                 ]));
             }
 
-            protected override async Task OnExecute(BLordeRenAPI.LordeRenUser user, CommandOutput output)
+            protected override async Task OnExecute(LordeRenAPI.LordeRenUser user, CommandOutput output)
             {
                 bool include_flags = GetFlag("flags");
 
@@ -133,7 +133,7 @@ namespace LordeRen.ShellCommands.AdminCommands
             public override string                    Name => "delete";
             public override string            Description => "Permanently deletes a user's LordeRen account.";
 
-            protected override async Task OnExecute(BLordeRenAPI.LordeRenUser user, CommandOutput output)
+            protected override async Task OnExecute(LordeRenAPI.LordeRenUser user, CommandOutput output)
             {
                 bool confirm = Confirmation.DisplayYesNo($"Are you sure you want to permanently delete '{user.Username}'?");
                 // Declining returns with no output.
@@ -169,7 +169,7 @@ namespace LordeRen.ShellCommands.AdminCommands
                 public override string                    Name => "get";
                 public override string            Description => "Gets a user's balance.";
 
-                protected override async Task OnExecute(BLordeRenAPI.LordeRenUser user, CommandOutput output)
+                protected override async Task OnExecute(LordeRenAPI.LordeRenUser user, CommandOutput output)
                 {
                     var info = await Command.AdminClient.ViewUserAsAdministrator(user);
                     await output.WriteLine($"{AddPossessiveSuffix(user.Username)} balance is: {info.LordeRen:n0} $agc");
@@ -188,14 +188,14 @@ namespace LordeRen.ShellCommands.AdminCommands
                     AddPositionalArgument(new PositionalIntegerArgument("The amount to set the user's balance to.", "amount", 2, required: true));
                 }
 
-                protected override async Task OnExecute(BLordeRenAPI.LordeRenUser user, CommandOutput output)
+                protected override async Task OnExecute(LordeRenAPI.LordeRenUser user, CommandOutput output)
                 {
                     // Reads position 2, the amount; position 1 selects the user.
                     int amount = GetPositionalArgumentValue<int?>(2)!.Value;
 
                     try
                     {
-                        await Command.AdminClient!.SetBalance(user, amount);
+                        await Command.AdminClient.SetBalance(user, amount);
                     }
                     catch(System.ArgumentException e)
                     {
@@ -219,7 +219,7 @@ namespace LordeRen.ShellCommands.AdminCommands
                     AddPositionalArgument(new PositionalIntegerArgument("The amount of LordeRen to add to the user's balance.", "amount", 2, required: true));
                 }
 
-                protected override async Task OnExecute(BLordeRenAPI.LordeRenUser user, CommandOutput output)
+                protected override async Task OnExecute(LordeRenAPI.LordeRenUser user, CommandOutput output)
                 {
                     int amount = GetPositionalArgumentValue<int?>(2)!.Value;
                     
@@ -252,7 +252,7 @@ namespace LordeRen.ShellCommands.AdminCommands
                     AddPositionalArgument(new PositionalIntegerArgument("The amount of LordeRen to subtract from the user's balance.", "amount", 2, required: true));
                 }
 
-                protected override async Task OnExecute(BLordeRenAPI.LordeRenUser user, CommandOutput output)
+                protected override async Task OnExecute(LordeRenAPI.LordeRenUser user, CommandOutput output)
                 {
                     int amount = GetPositionalArgumentValue<int?>(2)!.Value;
 

@@ -52,10 +52,9 @@ namespace LordeRen.ShellCommands.UserCommands
             {
                 await output.UseLoadingSpinner();
 
-                bool has_pin;
                 // HasPIN is checked first so removing a PIN that is not set changes nothing and
                 // reports it.
-                if(!(has_pin = await Command.Client.HasPIN()))
+                if(!await Command.Client.HasPIN())
                 {
                     await Logger.LogAsync("INFO", "Account did not have a PIN. Nothing changed.");
                     await output.WriteLine("Your account does not have a PIN set!");
